@@ -40,6 +40,13 @@ namespace ElvaNix.Launcher
         public string Status = "open";
     }
 
+    internal class NewsItem
+    {
+        public string Date = "";
+        public string Title = "";
+        public string Text = "";
+    }
+
     internal class PlayInfo
     {
         /// <summary>
