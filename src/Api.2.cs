@@ -141,21 +141,23 @@ namespace ElvaNix.Launcher
             req.UserAgent = "ElvaNix-Launcher/3.0.1";
             if (token != null) req.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
 
-            // Logout passes an empty dictionary rather than null so that a POST always sends a
-            // body ("{}") with a length.
-            if (body != null)
-            {
-                byte[] data = Encoding.UTF8.GetBytes(Json.Serialize(body));
-                req.ContentType = "application/json";
-                // ContentLength must be set before GetRequestStreamAsync, and it counts UTF-8
-                // bytes, not characters, so Cyrillic nicks or passwords are sized correctly.
-                req.ContentLength = data.Length;
-                using (var stream = await req.GetRequestStreamAsync())
-                    await stream.WriteAsync(data, 0, data.Length);
-            }
-
             try
             {
+                // Logout passes an empty dictionary rather than null so that a POST always sends a
+                // body ("{}") with a length.
+                // For a POST GetRequestStreamAsync makes the connection, so it stays inside this try
+                // and a refused connection is reported as one too.
+                if (body != null)
+                {
+                    byte[] data = Encoding.UTF8.GetBytes(Json.Serialize(body));
+                    req.ContentType = "application/json";
+                    // ContentLength must be set before GetRequestStreamAsync, and it counts UTF-8
+                    // bytes, not characters, so Cyrillic nicks or passwords are sized correctly.
+                    req.ContentLength = data.Length;
+                    using (var stream = await req.GetRequestStreamAsync())
+                        await stream.WriteAsync(data, 0, data.Length);
+                }
+
                 using (var resp = (HttpWebResponse)await req.GetResponseAsync())
                     return Parse(resp);
             }

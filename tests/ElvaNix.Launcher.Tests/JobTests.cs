@@ -126,6 +126,12 @@ namespace ElvaNix.Launcher.Tests
             var notJson = await Assert.ThrowsAsync<ApiException>(() => Api.Servers());
             Assert.Equal("Ошибка сервера (404)", notJson.Message);
             Assert.False(notJson.Unauthorized);
+
+            // A POST to a closed port fails while its body is written.
+            Config.ApiUrl = "http://127.0.0.1:" + StubServer.FreePort();
+            var refused = await Assert.ThrowsAsync<ApiException>(() => Api.Login("Ivan_Petrov", "qwerty123"));
+            Assert.Equal("Нет связи с сервером ElvaNix. Проверьте интернет.", refused.Message);
+            Assert.False(refused.Unauthorized);
         }
     }
 }
