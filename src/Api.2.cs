@@ -30,13 +30,13 @@ namespace ElvaNix.Launcher
             return ParseProfile(r);
         }
 
-        public static async Task<System.Collections.Generic.List<ServerInfo>> Servers()
+        public static async Task<List<ServerInfo>> Servers()
         {
             var r = await Request("GET", "/api/launcher/servers", null, null);
-            var list = new System.Collections.Generic.List<ServerInfo>();
+            var list = new List<ServerInfo>();
             // A missing or non-array "servers" gives an empty list, while a missing key inside an
             // item throws KeyNotFoundException.
-            var arr = r["servers"] as System.Collections.IEnumerable;
+            var arr = r["servers"] as IEnumerable;
             if (arr != null) foreach (var o in arr)
             {
                 var m = o as Dictionary<string, object>;
@@ -84,10 +84,10 @@ namespace ElvaNix.Launcher
             return list;
         }
 
-        public static async Task<System.Collections.Generic.List<NewsItem>> News()
+        public static async Task<List<NewsItem>> News()
         {
             var r = await Request("GET", "/api/launcher/news", null, null);
-            var list = new System.Collections.Generic.List<NewsItem>();
+            var list = new List<NewsItem>();
             var arr = r["news"] as IEnumerable;
             if (arr != null) foreach (var o in arr)
             {
